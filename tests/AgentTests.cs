@@ -106,7 +106,7 @@ namespace Agent.Tests
             proxy.Start();
             Post("api/advancedSettings", new { Server = "http://" + proxy.LocalEndpoint });
             var reload = _client.PostAsync("api/forceReload", null);
-            using (var connection = proxy.AcceptTcpClient())
+            using (var connection = proxy.AcceptTcpClientAsync(new CancellationTokenSource(10000).Token).Result)
             {
                 var request = new StreamReader(connection.GetStream()).ReadLine();
                 Assert.Equal($"GET http://{_server}/locations/{LocationId} HTTP/1.1", request);
