@@ -17,7 +17,6 @@ using Xunit;
 
 namespace Agent.Tests
 {
-    // Needs the printers' stand-in running (README).
     public class AgentTests
     {
         private const string LocationId = "6f1c2e0a-4b7d-4c1e-9a51-2d8e3f4a5b6c";
@@ -51,7 +50,12 @@ namespace Agent.Tests
         [Fact]
         public void SignInTakesTheNewPasswordOnly()
         {
+            var stored = new LocationSpecificConfiguration(SystemSettings.ConfigurationFilePath);
             Post("api/password", "secret");
+            var hash = stored.Get("Password", "");
+            SignIn("secret");
+            Post("api/password", "secret");
+            Assert.NotEqual(hash, stored.Get("Password", ""));
             Assert.Equal(HttpStatusCode.Unauthorized, _client.GetAsync("api/settings").Result.StatusCode);
             Assert.Contains("Wrong password", SignIn("").Content.ReadAsStringAsync().Result);
             Assert.Contains("Printer agent", SignIn("secret").Content.ReadAsStringAsync().Result);

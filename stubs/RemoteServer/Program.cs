@@ -1,5 +1,5 @@
-// Stand-in for the remote server, not that server: it serves the locations of an editable data file, locations.json,
-// and appends each report to reports.log, both in the folder that --DataDir names (by default the working directory).
+// Stand-in for the remote server: it serves the locations of locations.json and appends each report to reports.log,
+// both in the folder that --DataDir names (by default the working directory).
 using System;
 using System.IO;
 using System.Linq;

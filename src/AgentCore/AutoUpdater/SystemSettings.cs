@@ -12,7 +12,6 @@ namespace AgentCore.AutoUpdater
 
     public static class SystemSettings
     {
-        // AGENT_DATA_DIR points it elsewhere, so that runs and tests need no system folder.
         public static string DataDirectory =>
             Environment.GetEnvironmentVariable("AGENT_DATA_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Agent");

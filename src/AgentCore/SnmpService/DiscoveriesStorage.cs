@@ -10,7 +10,6 @@ namespace AgentCore.SnmpService
         [BsonId]
         public string Address { get; set; }
         public string Description { get; set; }
-        public DateTime LastSeenAt { get; set; }
     }
 
     public class PageCounterReading

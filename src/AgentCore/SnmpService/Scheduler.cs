@@ -8,7 +8,7 @@ using log4net;
 
 namespace AgentCore.SnmpService
 {
-    // Runs a job at once and then on every interval; the job returns the text of its result, which is its status.
+    // Runs a job now and on every interval; the text that the job returns is its status.
     public class Scheduler : IDisposable
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(Scheduler));
@@ -73,7 +73,6 @@ namespace AgentCore.SnmpService
         }
     }
 
-    // Holds the scheduler of a job and replaces it when ConfigManager says that the location's settings changed.
     public abstract class RestartWhenLocationsSettingsChanges
     {
         private readonly IConfigManager _configManager;
@@ -131,7 +130,6 @@ namespace AgentCore.SnmpService
             }
         }
 
-        // Stores each address that answers with a page counter as a printer.
         private static string Discover(Location location, SnmpClient snmpClient, IDiscoveriesStorage discoveriesStorage)
         {
             var found = 0;
@@ -140,7 +138,7 @@ namespace AgentCore.SnmpService
                 var values = snmpClient.Get(address, SnmpClient.SysDescr, SnmpClient.PageCounter);
                 if (values != null && long.TryParse(values[1], out _))
                 {
-                    discoveriesStorage.SavePrinter(new DiscoveredPrinter { Address = address, Description = values[0], LastSeenAt = DateTime.UtcNow });
+                    discoveriesStorage.SavePrinter(new DiscoveredPrinter { Address = address, Description = values[0] });
                     found++;
                 }
             }

@@ -66,7 +66,7 @@ namespace AgentCore.SnmpService
     {
         public static string CreateSalt(int length) => RandomNumberGenerator.GetHexString(length);
 
-        // Symmetric: encoding the result again with the same salt and key gives the text back.
+        // Symmetric: encoding the result again gives the text back.
         public static string XorEnc(string text, string salt, int key) =>
             new string(text.Select((c, i) => (char)(c ^ salt[i % salt.Length] ^ key)).ToArray());
     }

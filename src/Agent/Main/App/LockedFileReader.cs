@@ -5,7 +5,6 @@ namespace Agent.Main.App
 {
     public static class LockedFileReader
     {
-        // With a size, only that many bytes from the file's end; with null, the whole file.
         public static async Task<string> ReadFileAsync(string path, int? bufferSize)
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

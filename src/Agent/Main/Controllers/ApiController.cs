@@ -50,7 +50,7 @@ namespace Agent.Main.Controllers
         public async Task<IActionResult> PostPassword([FromBody]string password)
         {
             var passwordHash = !string.IsNullOrEmpty(password)
-                ? Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(password)))
+                ? AuthController.HashPassword(password)
                 : "";
 
             var newSettings = JsonConvert.DeserializeObject<AgentSettings>(JsonConvert.SerializeObject(_environmentSettings.Settings));

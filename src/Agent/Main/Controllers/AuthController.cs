@@ -24,10 +24,10 @@ namespace Agent.Main.Controllers
         [HttpPost]
         public async Task<IActionResult> Login(string password)
         {
-            var passwordHash = !string.IsNullOrEmpty(password)
-                ? Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(password)))
-                : "";
             var expectedHash = _environmentSettings.Settings.Password;
+            var passwordHash = string.IsNullOrEmpty(password) ? ""
+                : expectedHash?.Split('.') is [var salt, _] ? HashPassword(password, salt)
+                : Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(password)));
 
             if (!string.IsNullOrEmpty(expectedHash) && passwordHash != expectedHash)
             {
@@ -37,6 +37,14 @@ namespace Agent.Main.Controllers
 
             await HttpContext.SignInAsync("Cookies", new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin") }, "Cookies")));
             return RedirectToAction("Index", "Home");
+        }
+
+        // PBKDF2 as "salt.hash", with a new salt unless one is given; a hash with no salt is the old MD5.
+        public static string HashPassword(string password, string salt = null)
+        {
+            var saltBytes = salt == null ? RandomNumberGenerator.GetBytes(16) : Convert.FromBase64String(salt);
+            return Convert.ToBase64String(saltBytes) + "." +
+                Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, saltBytes, 100000, HashAlgorithmName.SHA256, 32));
         }
     }
 }

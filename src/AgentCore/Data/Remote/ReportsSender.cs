@@ -41,7 +41,6 @@ namespace AgentCore.Data.Remote
             };
         }
 
-        // Readings are marked sent only when the server took them.
         private static string Send(ConnectionSettings connection, IDiscoveriesStorage discoveriesStorage)
         {
             var readings = discoveriesStorage.GetUnsentReadings();
