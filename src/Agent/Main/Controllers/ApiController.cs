@@ -85,7 +85,7 @@ namespace Agent.Main.Controllers
 
         [HttpPost]
         [Route("api/snmpSettings")]
-        public IActionResult PostSnmp3SettingsSettings([FromBody] SnmpSettings snmpSettings)
+        public IActionResult PostSnmpSettings([FromBody] SnmpSettings snmpSettings)
         {
             var newSettings = JsonConvert.DeserializeObject<AgentSettings>(JsonConvert.SerializeObject(_environmentSettings.Settings));
 
@@ -130,7 +130,7 @@ namespace Agent.Main.Controllers
 
         [HttpPost]
         [Route("api/settings/save")]
-        public IActionResult PostUseGrpc([FromBody]SaveSettingDto req)
+        public IActionResult PostSaveSetting([FromBody]SaveSettingDto req)
         {
             var newSettings = JsonConvert.DeserializeObject<AgentSettings>(JsonConvert.SerializeObject(_environmentSettings.Settings));
 
