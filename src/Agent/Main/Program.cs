@@ -25,8 +25,7 @@ namespace Agent.Main
     {
         public static void Main(string[] args)
         {
-            var build = BuildWebHost(args);
-            build.Run();
+            BuildWebHost(args).Run();
         }
 
         public static IWebHost BuildWebHost(string[] args)

@@ -204,8 +204,7 @@ namespace Agent.Main.Controllers
         [Route("api/discoveryStatus")]
         public DiscoveryStatusDto GetDiscoveryStatus()
         {
-            var scheduler = _discoveryScheduler.GetCurrent();
-            var status = scheduler.GetStatus();
+            var status = _discoveryScheduler.GetCurrent().GetStatus();
 
             return new DiscoveryStatusDto
             {
@@ -220,8 +219,7 @@ namespace Agent.Main.Controllers
         [Route("api/pollingStatus")]
         public DiscoveryStatusDto GetPollingStatus()
         {
-            var scheduler = _pollingScheduler.GetCurrent();
-            var status = scheduler.GetStatus();
+            var status = _pollingScheduler.GetCurrent().GetStatus();
 
             return new DiscoveryStatusDto
             {
@@ -236,11 +234,10 @@ namespace Agent.Main.Controllers
         [Route("api/version")]
         public VersionDto GetVersion()
         {
-            var agentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             return new VersionDto
             {
                 Platform = SystemSettings.Platform.ToString(),
-                AgentVersion = agentVersion
+                AgentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString()
             };
         }
 
